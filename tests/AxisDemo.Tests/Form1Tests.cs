@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Text.RegularExpressions;
-using AxisDemo;
 using SCmotion.SoftCard.Sdk;
 
 namespace AxisDemo.Tests
