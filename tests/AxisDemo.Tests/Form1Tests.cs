@@ -30,6 +30,9 @@ namespace AxisDemo.Tests
         // Each line starts with the time, "HH:mm:ss" and two spaces.
         private string LastLog() => LogLines().Last().Substring(10);
 
+        private bool Shows(string label, string text, Color color) =>
+            Get<Label>(label).Text == text && Get<Label>(label).BackColor == color;
+
         private void SelectAxis(int axis) => Get<NumericUpDown>("numAxis").Value = axis;
 
         /// <summary>Lets the poll timer tick until the condition holds.</summary>
@@ -120,11 +123,11 @@ namespace AxisDemo.Tests
         {
             ConnectAndPowerOn(1);
             Assert.Equal("使能 轴1，返回码 0", LastLog());
-            WaitFor(() => Get<Label>("lblPowered").Text == "已使能" && Get<Label>("lblPowered").BackColor == Color.LimeGreen);
+            WaitFor(() => Shows("lblPowered", "已使能", Color.LimeGreen));
 
             Click("btnPowerOff");
             Assert.Equal("下使能 轴1，返回码 0", LastLog());
-            WaitFor(() => Get<Label>("lblPowered").Text == "未使能" && Get<Label>("lblPowered").BackColor == Color.Gainsboro);
+            WaitFor(() => Shows("lblPowered", "未使能", Color.Gainsboro));
         }
 
         [Fact]
@@ -136,12 +139,12 @@ namespace AxisDemo.Tests
             Mouse("btnJogPos", "Down");
             Assert.Matches(@"^点动 轴2 方向1 速度10，返回码 [1-9]\d*$", LastLog());
             Mouse("btnJogPos", "Up");
-            WaitFor(() => Get<Label>("lblFaulted").Text == "故障" && Get<Label>("lblFaulted").BackColor == Color.OrangeRed);
+            WaitFor(() => Shows("lblFaulted", "故障", Color.OrangeRed));
             Assert.Equal(0, Velocity());
 
             Click("btnReset");
             Assert.Equal("复位 轴2，返回码 0", LastLog());
-            WaitFor(() => Get<Label>("lblFaulted").Text == "无故障" && Get<Label>("lblFaulted").BackColor == Color.Gainsboro);
+            WaitFor(() => Shows("lblFaulted", "无故障", Color.Gainsboro));
         }
 
         [Fact]
