@@ -14,7 +14,7 @@ namespace AxisDemo
     ///   - 点动（SCM_AxisJog）：按给定方向/速度持续运动，直到停止命令下达。
     ///
     /// 点动用法：按钮按下时启动点动，松开时停止。
-    /// 这里简单地用 MouseDown / MouseUp 实现"按住运动、松开停止"。
+    /// 这里简单地用 MouseDown / MouseUp 实现"按住运动、松开停止"；按住时失去鼠标捕获也停止。
     /// </summary>
     public class Form1 : Form
     {
@@ -26,6 +26,12 @@ namespace AxisDemo
         /// back to null after closing.
         /// </summary>
         private ScMotionCard card;
+
+        /// <summary>
+        /// Set by StartJog and cleared by StopJog, so that a jog is stopped once, by whichever of
+        /// MouseUp and MouseCaptureChanged comes first.
+        /// </summary>
+        private bool jogging;
 
         private Button btnConnect;
         private Button btnDisconnect;
@@ -147,17 +153,20 @@ namespace AxisDemo
 
         // -------- 点动 --------
         // 按钮按下（MouseDown）启动点动，松开（MouseUp）停止。
+        // 按住时失去鼠标捕获（切换窗口、弹窗）就不会再有 MouseUp，所以 MouseCaptureChanged 也停止。
 
         private void btnJogPos_MouseDown(object sender, MouseEventArgs e) => StartJog(1);
         private void btnJogPos_MouseUp(object sender, MouseEventArgs e) => StopJog();
         private void btnJogNeg_MouseDown(object sender, MouseEventArgs e) => StartJog(-1);
         private void btnJogNeg_MouseUp(object sender, MouseEventArgs e) => StopJog();
+        private void btnJog_MouseCaptureChanged(object sender, EventArgs e) => StopJog();
 
         // direction：1 正向，-1 反向。
         // 传入方向和速度后，轴会按该速度持续运动，直到收到停止命令（下面的 StopJog）。
         private void StartJog(int direction)
         {
             if (card == null) { Log("请先连接"); return; }
+            jogging = true;
             int axis = (int)numAxis.Value;
             double speed = (double)numSpeed.Value;     // 点动速度
             // numSpeed limits speed to 1 to 1000 (default 10). The sign of direction sets the way
@@ -170,7 +179,8 @@ namespace AxisDemo
         private void StopJog()
         {
             // No log here, because MouseUp also fires after the MouseDown that logged "请先连接".
-            if (card == null) return;
+            if (card == null || !jogging) return;
+            jogging = false;
             int axis = (int)numAxis.Value;
             // The axis is read at release, so it is the axis selected when the button comes up.
             int ret = ScMotionApi.SCM_AxisJog(card, axis, 0, 0, 0, 0);
@@ -321,6 +331,7 @@ namespace AxisDemo
             btnJogNeg.UseVisualStyleBackColor = true;
             btnJogNeg.MouseDown += btnJogNeg_MouseDown;
             btnJogNeg.MouseUp += btnJogNeg_MouseUp;
+            btnJogNeg.MouseCaptureChanged += btnJog_MouseCaptureChanged;
 
             btnJogPos.Location = new Point(126, 150);
             btnJogPos.Name = "btnJogPos";
@@ -330,6 +341,7 @@ namespace AxisDemo
             btnJogPos.UseVisualStyleBackColor = true;
             btnJogPos.MouseDown += btnJogPos_MouseDown;
             btnJogPos.MouseUp += btnJogPos_MouseUp;
+            btnJogPos.MouseCaptureChanged += btnJog_MouseCaptureChanged;
 
             btnStop.Location = new Point(236, 150);
             btnStop.Name = "btnStop";

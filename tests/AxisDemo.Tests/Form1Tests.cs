@@ -181,7 +181,15 @@ namespace AxisDemo.Tests
             Mouse("btnJogNeg", "Down");
             Assert.Equal("点动 轴4 方向-1 速度10，返回码 0", LastLog());
             WaitFor(() => Position() < top - 1 && Velocity() == -10);
+
+            // Losing the mouse capture while held (a window switch or a popup) stops the jog, and
+            // the MouseUp that may still come sends nothing more.
+            Mouse("btnJogNeg", "CaptureChanged");
+            Assert.Equal("点动收手 轴4，返回码 0", LastLog());
+            WaitFor(() => Velocity() == 0);
+            int lines = LogLines().Length;
             Mouse("btnJogNeg", "Up");
+            Assert.Equal(lines, LogLines().Length);
         }
 
         [Fact]
