@@ -141,7 +141,15 @@ namespace AxisDemo
             if (card == null) return;
             SCM_AXIS_STATUS s = default;
             // This reads whichever axis is selected now, so changing numAxis switches the display.
-            ScMotionApi.SCM_AxisGetStatus(card, (int)numAxis.Value, ref s);
+            int ret = ScMotionApi.SCM_AxisGetStatus(card, (int)numAxis.Value, ref s);
+            if (ret != 0)
+            {
+                // A failed read shows no status, rather than the empty one as 未使能 / 无故障.
+                lblPowered.Text = lblFaulted.Text = "--";
+                lblPowered.BackColor = lblFaulted.BackColor = Color.Gainsboro;
+                lblInfo.Text = $"读取状态失败，返回码 {ret}";
+                return;
+            }
             lblPowered.Text = s.powered ? "已使能" : "未使能";
             lblPowered.BackColor = s.powered ? Color.LimeGreen : Color.Gainsboro;
             lblFaulted.Text = s.faulted ? "故障" : "无故障";
